@@ -70,8 +70,9 @@ namespace PrinoVik.Test.VirtualFS
                 if (IsOpenForWriting)
                     return false;
             }
-            // A successful call sets exactly one of the two flags.
-            _isOpenForReading = !forWriting;
+            // A successful call always sets the reading flag; a writer also holds the writing flag,
+            // so it can read what it writes.
+            _isOpenForReading = true;
             _isOpenForWriting = forWriting;
             return true;
         }
@@ -93,7 +94,7 @@ namespace PrinoVik.Test.VirtualFS
         /// </returns>
         public override string ToString()
         {   //// Only for debugging purposes
-            // The block state is shown as "r", "w" or empty.
+            // The block state is shown as "r", "rw" or empty.
             return string.Format("Start: {0}, Length: {1}, Created: {2}, Modified: {3}, Block: {4}", Start, Length, TimeCreated, TimeModified, (IsOpenForReading ? "r" : "") + (IsOpenForWriting ? "w" : ""));
         }
     }

@@ -136,6 +136,20 @@ namespace PrinoVik.Test.VirtualFS.Tests
             }
         }
 
+        [Fact]
+        public void FileStream_OpenedForWriting_ReadsBackWhatItWrote()
+        {
+            _disk.CreateFile("\\\\a.txt");
+            using (FsFileStream stream = _disk.OpenFile("\\\\a.txt", true))
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes("hello world");
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Position = 0;
+                Assert.True(stream.CanRead);
+                Assert.Equal("hello world", new StreamReader(stream).ReadToEnd());
+            }
+        }
+
         [Theory]
         [InlineData(1000, 10, 2000)]
         [InlineData(10, 2000, 1500)]
