@@ -126,7 +126,7 @@ namespace PrinoVik.Test.VirtualFS
         {
             // 1. Try to create the target folder. This will fail if the folder does already exist
             //    If this succeeded, the folder doesn't exist yet
-            FileTable.CreateFolder(newName, false);
+            FileTable.CreateFolder(newName, true);
 
             // 2. Copy all files and subfolders to the new location
             Copy(this, oldName, this, newName);
@@ -341,7 +341,8 @@ namespace PrinoVik.Test.VirtualFS
                 targetFolderName = "\\";
 
             CopyFiles(sourceDisk, sourceFolderName, targetDisk, targetFolderName);
-            foreach (FsFolderInfo folderInfo in sourceDisk.GetSubFolders(sourceFolderName, /*recursive*/ true))
+            // Listed first: creating a target folder in the same disk shifts its sorted folder list.
+            foreach (FsFolderInfo folderInfo in new List<FsFolderInfo>(sourceDisk.GetSubFolders(sourceFolderName, /*recursive*/ true)))
             {
                 string newFolderName = targetFolderName + folderInfo.FullName.Substring(sourceFolderName.Length);
                 targetDisk.CreateFolder(newFolderName);

@@ -98,17 +98,29 @@ namespace PrinoVik.Test.VirtualFS.Tests
         }
 
         [Fact]
-        public void CopyFolder_CopiesFilesAndSubfolders()
+        public void CopyFolder_ToNameSortingBefore_CopiesFilesAndSubfolders()
         {
             _disk.CreateFolder("\\\\docs\\sub");
             WriteText(_disk, "\\\\docs\\a.txt", "A");
             WriteText(_disk, "\\\\docs\\sub\\c.txt", "C");
 
-            _disk.CopyFolder("\\\\docs", "\\\\zzz");
+            _disk.CopyFolder("\\\\docs", "\\\\backup");
 
-            Assert.Equal("A", ReadText(_disk, "\\\\zzz\\a.txt"));
-            Assert.Equal("C", ReadText(_disk, "\\\\zzz\\sub\\c.txt"));
+            Assert.Equal(new[] { "\\\\backup", "\\\\backup\\sub", "\\\\docs", "\\\\docs\\sub" }, _disk.GetSubFolders("\\", true).Select(f => f.FullName));
+            Assert.Equal("A", ReadText(_disk, "\\\\backup\\a.txt"));
+            Assert.Equal("C", ReadText(_disk, "\\\\backup\\sub\\c.txt"));
             Assert.Equal("A", ReadText(_disk, "\\\\docs\\a.txt"));
+        }
+
+        [Fact]
+        public void CopyFolder_OntoExistingFolder_IsRefusedBeforeCopying()
+        {
+            _disk.CreateFolder("\\\\docs");
+            _disk.CreateFolder("\\\\backup");
+            WriteText(_disk, "\\\\docs\\a.txt", "A");
+
+            Assert.Throws<ArgumentException>(() => _disk.CopyFolder("\\\\docs", "\\\\backup"));
+            Assert.Empty(_disk.GetFiles("\\\\backup"));
         }
 
         [Fact]
