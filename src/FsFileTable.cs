@@ -318,11 +318,10 @@ namespace PrinoVik.Test.VirtualFS
                     throw new ArgumentException("The pattern contains an invalid character: " + c.InternalChar);
                 pattern = pattern.Replace(c.ExternalChar, c.InternalChar);
             }
-            // Regex.IsMatch is not anchored, so the pattern matches any name containing it. Other
-            // characters, including '.', keep their regex meaning. The search covers the folder
-            // and all its subfolders.
-            pattern = pattern.Replace("*", ".*");
-            pattern = pattern.Replace("?", ".");
+            // '*' and '?' are the only wildcards, every other character, '.' included, is literal,
+            // and the whole name must match. The search covers the folder and all its subfolders.
+            pattern = Regex.Escape(pattern).Replace("\\*", ".*");
+            pattern = "^" + pattern.Replace("\\?", ".") + "$";
             var index = FolderList.IndexOfKey(folderName);
             if (index < 0)
                 throw new ArgumentException("The folder doesn't exist");

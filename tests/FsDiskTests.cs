@@ -224,6 +224,19 @@ namespace PrinoVik.Test.VirtualFS.Tests
         }
 
         [Fact]
+        public void FindFiles_WildcardsMatchTheWholeNameOnly()
+        {
+            foreach (string name in new[] { "x.txt", "x.txt.bak", "xtxt", "myfile.dat", "oldmyfile.dat" })
+            {
+                WriteText(_disk, "\\\\" + name, "");
+            }
+
+            Assert.Equal(new[] { "\\\\x.txt" }, Found("\\", "*.txt"));
+            Assert.Equal(new[] { "\\\\myfile.dat" }, Found("\\", "myfile.*"));
+            Assert.Equal(new[] { "\\\\x.txt" }, Found("\\", "x?txt"));
+        }
+
+        [Fact]
         public async Task Import_CopiesPhysicalTree()
         {
             string source = Path.Combine(_tempFolder, "in");
