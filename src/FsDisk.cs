@@ -32,7 +32,17 @@ namespace PrinoVik.Test.VirtualFS
         public FsDisk(string physicalFileName)
         {
             _needToDisposePhysicalStream = true;
-            LoadOrCreateFileTable(new FileStream(physicalFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite));
+            var physicalStream = new FileStream(physicalFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+            try
+            {
+                LoadOrCreateFileTable(physicalStream);
+            }
+            catch
+            {
+                // A file that isn't a disk is released, so it stays free for other users.
+                physicalStream.Dispose();
+                throw;
+            }
         }
         /// <summary>
         /// Creates or reads a virtual filesystem with backing in the stream physicalStream

@@ -95,7 +95,8 @@ namespace PrinoVik.Test.VirtualFS
         /// <param name="newName">The new name.</param>
         /// <exception cref="System.ArgumentException">The folder doesn't exist<br/>
         /// Folder with the same name already exists<br/>
-        /// Parent folder of the destination path doesn't exist</exception>
+        /// Parent folder of the destination path doesn't exist<br/>
+        /// The destination is the folder itself or inside it, e.g. the root</exception>
         /// <exception cref="System.UnauthorizedAccessException">A file is open in the folder or its subfolder</exception>
         public void RenameFolder(string oldName, string newName)
         {
@@ -110,6 +111,8 @@ namespace PrinoVik.Test.VirtualFS
                 throw new ArgumentException("The folder doesn't exist");
             if (FolderList.ContainsKey(newName))
                 throw new ArgumentException("A folder with the same name already exist");
+            if (IsFolderOrSubfolder(oldName, newName))
+                throw new ArgumentException("A folder can't be moved into itself or its subfolder");
             var parentName = newName.Substring(0, newName.Length - parts.Last().Length - 1);
             if (!FolderList.ContainsKey(parentName))
                 throw new ArgumentException("The parent folder to move to doesn't exist");

@@ -47,6 +47,8 @@ namespace PrinoVik.Test.VirtualFS
         /// </summary>
         [NonSerialized] bool _isOpenForReading;
         [NonSerialized] bool _isOpenForWriting;
+        /// <summary>The number of streams holding the file: its readers, or its one writer.</summary>
+        [NonSerialized] int _holderCount;
         /// <summary>
         /// Blocks the file for reading, writing or both.
         /// Also used to ensure that only one writer and none reader can access the file at any time.
@@ -74,6 +76,7 @@ namespace PrinoVik.Test.VirtualFS
             // so it can read what it writes.
             _isOpenForReading = true;
             _isOpenForWriting = forWriting;
+            ++_holderCount;
             return true;
         }
 
@@ -82,7 +85,14 @@ namespace PrinoVik.Test.VirtualFS
         /// </summary>
         public void Unblock()
         {
-            // Clears both flags at once, so the file can be opened for writing again.
+            // Each holder releases its own hold. The last one clears both flags, so the file can be
+            // opened for writing again.
+            if (_holderCount > 1)
+            {
+                --_holderCount;
+                return;
+            }
+            _holderCount = 0;
             _isOpenForReading = _isOpenForWriting = false;
         }
 

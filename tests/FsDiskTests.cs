@@ -89,6 +89,9 @@ namespace PrinoVik.Test.VirtualFS.Tests
 
             _disk.RenameFolder("\\\\a\\b", "\\\\x");
             Assert.Equal(new[] { "\\\\a", "\\\\x", "\\\\x\\c" }, _disk.GetSubFolders("\\", true).Select(f => f.FullName));
+            Assert.Throws<ArgumentException>(() => _disk.RenameFolder("\\\\x", "\\\\x\\c\\y"));
+            Assert.Throws<ArgumentException>(() => _disk.RenameFolder("\\", "\\\\y"));
+            Assert.Equal(new[] { "\\\\a", "\\\\x", "\\\\x\\c" }, _disk.GetSubFolders("\\", true).Select(f => f.FullName));
             Assert.Equal("f", ReadText(_disk, "\\\\x\\f.txt"));
 
             _disk.RemoveFolder("\\\\x");
@@ -304,6 +307,9 @@ namespace PrinoVik.Test.VirtualFS.Tests
             Assert.True(file.Block(false));
             Assert.True(file.Block(false));
             Assert.False(file.Block(true));
+            file.Unblock();
+            Assert.False(file.Block(true));
+            Assert.True(file.IsOpenForReading);
             file.Unblock();
             Assert.True(file.Block(true));
             Assert.False(file.Block(false));
