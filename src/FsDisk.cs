@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading;
 using System.Runtime.Remoting.Contexts;
 using System.Runtime.Serialization.Formatters.Binary;
 
@@ -23,7 +22,6 @@ namespace PrinoVik.Test.VirtualFS
         private Stream _physicalStream;
         private readonly bool _needToDisposePhysicalStream;
         internal FsFileTable FileTable;
-        private AsyncCompletedEventHandler _asyncOperationCompletedHandler;
 
         /// <summary>
         /// Creates or reads a virtual filesystem with backing in the physical file 'physicalFileName'
@@ -74,33 +72,7 @@ namespace PrinoVik.Test.VirtualFS
         /// Adds or removes an event handler for the Completed-Event on asynchronous operations, which is invoked 
         /// as soon as an asynchronous operation has been completed.
         /// </summary>
-        public event AsyncCompletedEventHandler AsyncOperationCompleted
-        {
-            add
-            {
-                AsyncCompletedEventHandler handler = _asyncOperationCompletedHandler;
-                AsyncCompletedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    AsyncCompletedEventHandler handler3 = (AsyncCompletedEventHandler)Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange(ref _asyncOperationCompletedHandler, handler3, handler2);
-                }
-                while (handler != handler2);
-            }
-            remove
-            {
-                AsyncCompletedEventHandler handler = _asyncOperationCompletedHandler;
-                AsyncCompletedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    AsyncCompletedEventHandler handler3 = (AsyncCompletedEventHandler)Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange(ref _asyncOperationCompletedHandler, handler3, handler2);
-                }
-                while (handler != handler2);
-            }
-        }
+        public event AsyncCompletedEventHandler AsyncOperationCompleted;
 
         /// <summary>
         /// Creates a new folder
@@ -280,8 +252,8 @@ namespace PrinoVik.Test.VirtualFS
             worker.RunWorkerCompleted +=
                 delegate(object sender, RunWorkerCompletedEventArgs e)
                     {
-                        if (_asyncOperationCompletedHandler != null)
-                            _asyncOperationCompletedHandler(this, e);
+                        if (AsyncOperationCompleted != null)
+                            AsyncOperationCompleted(this, e);
                     };
             worker.RunWorkerAsync();
         }
@@ -330,8 +302,8 @@ namespace PrinoVik.Test.VirtualFS
             worker.RunWorkerCompleted +=
                 delegate(object sender, RunWorkerCompletedEventArgs e)
                     {
-                        if (_asyncOperationCompletedHandler != null)
-                            _asyncOperationCompletedHandler(this, e);
+                        if (AsyncOperationCompleted != null)
+                            AsyncOperationCompleted(this, e);
                     };
             worker.RunWorkerAsync();
         }
@@ -379,8 +351,8 @@ namespace PrinoVik.Test.VirtualFS
             worker.RunWorkerCompleted +=
                 delegate(object sender, RunWorkerCompletedEventArgs e)
                 {
-                    if (_asyncOperationCompletedHandler != null)
-                        _asyncOperationCompletedHandler(this, e);
+                    if (AsyncOperationCompleted != null)
+                        AsyncOperationCompleted(this, e);
                 };
             worker.RunWorkerAsync();
         }
