@@ -436,11 +436,11 @@ namespace PrinoVik.Test.VirtualFS
             {
                 if (FileTable.FileList.First == null)
                 {
-                    FileTable.DataStartOffset = checked((int)stream.Length + 1024);
+                    FileTable.DataStartOffset = checked((int)stream.Length + FsFileTable.ReservedSpaceForGrowing);
                 }
                 else
                 {
-                    int newDataStartOffset = checked((int)stream.Length + 1024);
+                    int newDataStartOffset = checked((int)stream.Length + FsFileTable.ReservedSpaceForGrowing);
                     MoveNextFilesToTheEnd(FileTable.FileList.First, newDataStartOffset - FileTable.DataStartOffset, _physicalStream, FileTable);
 
                     foreach(FsInternalFileInfo fileInfo in FileTable.FileList)
@@ -503,7 +503,7 @@ namespace PrinoVik.Test.VirtualFS
             Debug.Assert(nodeToMove != null);
 
             LinkedListNode<FsInternalFileInfo> lastNode = fileTable.FileList.Last;
-            int possibleStart = lastNode.Value.End + 1024;
+            int possibleStart = lastNode.Value.End + FsFileTable.ReservedSpaceForGrowing;
             if (possibleStart < nodeToMove.Value.Start + spaceMissing) possibleStart = nodeToMove.Value.Start + spaceMissing;
             int bytesToWrite = possibleStart - nodeToMove.Value.Start;
             if (endNode == null )
@@ -541,7 +541,7 @@ namespace PrinoVik.Test.VirtualFS
             oldPos += dataStartOffset;
             newPos += dataStartOffset;
 
-            int bufferSize = 8192 < length ? 8192 : length;
+            int bufferSize = FsFileTable.BlockCopyBufferSize < length ? FsFileTable.BlockCopyBufferSize : length;
             byte[] buffer = new byte[bufferSize];
 
             while (length > 0)
