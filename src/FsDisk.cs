@@ -524,10 +524,10 @@ namespace PrinoVik.Test.VirtualFS
                 while (nodeToMove != endNode)
                 {
                     nodeToMove.Value.Start += bytesToWrite;
-                    var nextNode = nodeToMove;
+                    var movedNode = nodeToMove;
                     nodeToMove = nodeToMove.Next;
-                    nodeToMove.List.Remove(nextNode);
-                    nodeToMove.List.AddLast(nextNode);
+                    nodeToMove.List.Remove(movedNode);
+                    nodeToMove.List.AddLast(movedNode);
                 }
             }
         }

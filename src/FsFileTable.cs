@@ -449,13 +449,13 @@ namespace PrinoVik.Test.VirtualFS
         public void TraceFileList()
         {
             Trace.WriteLine("# File list #");
-            var fileInfo = FileList.First;
-            while (fileInfo != null)
+            var fileNode = FileList.First;
+            while (fileNode != null)
             {
-                Trace.WriteLine(GetFileName(fileInfo.Value) + "(" + fileInfo.Value + ")");
-                if (fileInfo.Next != null)
-                    Trace.WriteLine("-" + (fileInfo.Next.Value.Start - fileInfo.Value.End) + "-");
-                fileInfo = fileInfo.Next;
+                Trace.WriteLine(GetFileName(fileNode.Value) + "(" + fileNode.Value + ")");
+                if (fileNode.Next != null)
+                    Trace.WriteLine("-" + (fileNode.Next.Value.Start - fileNode.Value.End) + "-");
+                fileNode = fileNode.Next;
             }
         }
 
