@@ -11,7 +11,7 @@ using Xunit;
 namespace PrinoVik.Test.VirtualFS.Tests
 {
     /// <summary>
-    /// One test for each job of the library, through FsDisk as a caller uses it, then the rules the jobs rest on.
+    /// One test for each operation of the library, through FsDisk as a caller uses it, then the rules the operations rest on.
     /// </summary>
     public class FsDiskTests : IDisposable
     {
